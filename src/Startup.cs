@@ -1,6 +1,5 @@
 using Zalvirio.Analysis.Application.Helper.Filter;
 using Zalvirio.Analysis.Web.Core.Provider;
-using Furion.JsonSerialization;
 using Furion.DependencyInjection;
 using Furion;
 using Mapster;
