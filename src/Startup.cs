@@ -40,7 +40,7 @@ public class Startup : AppStartup
 
         var builder = services.AddFusionCache()
             .WithSerializer(new FusionCacheNewtonsoftJsonSerializer());
-        var connentionString = Microsoft.Extensions.Configuration.ConfigurationBinder.GetValue<string?>(App.Configuration, "Redis:ConnectionString");
+        var connectionString = App.Configuration.GetValue<string?>("Redis:ConnectionString");
         var fusionCacheEntryOptions = new FusionCacheEntryOptions()
         {
             /// <summary>
@@ -70,7 +70,7 @@ public class Startup : AppStartup
             // 故障保护节流持续时间
             FailSafeThrottleDuration = TimeSpan.FromHours(8)
         };
-        if (connentionString == null)
+        if (connectionString == null)
         {
             fusionCacheEntryOptions.Duration = TimeSpan.FromHours(8);
             builder.WithDefaultEntryOptions(fusionCacheEntryOptions);
@@ -80,10 +80,10 @@ public class Startup : AppStartup
             builder.WithDefaultEntryOptions(fusionCacheEntryOptions)
                 .WithDistributedCache(new RedisCache(new RedisCacheOptions()
                 {
-                    Configuration = connentionString
+                    Configuration = connectionString
                 })).WithBackplane(new RedisBackplane(new RedisBackplaneOptions()
                 {
-                    Configuration = connentionString
+                    Configuration = connectionString
                 }));
         }
         services.AddControllers(c =>
@@ -99,7 +99,6 @@ public class Startup : AppStartup
         {
             options.JsonSerializerOptions.PropertyNamingPolicy = null;
         }).AddInjectWithUnifyResult<RESTfulResultProvider>();
-        ;
     }
 
     public void Configure(IApplicationBuilder app, IWebHostEnvironment env, IHostApplicationLifetime appLifetime)
@@ -137,8 +136,8 @@ public class Startup : AppStartup
         {
             Scoped.Create((factory, scope) =>
             {
-                var _sqlSugarClient = scope.ServiceProvider.GetService<ISqlSugarClient>();
-                var db = _sqlSugarClient?.AsTenant()?.GetConnection("Zalvirio_BaseData");
+                var sqlSugarClient = scope.ServiceProvider.GetService<ISqlSugarClient>();
+                var db = sqlSugarClient?.AsTenant()?.GetConnection("Zalvirio_BaseData");
                 if (db is not null)
                 {
                     db.DbMaintenance.GetTableInfoList(true);
